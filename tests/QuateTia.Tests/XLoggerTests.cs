@@ -1,0 +1,49 @@
+using Xunit;
+
+namespace QuateTia.Tests;
+
+/// <summary>
+/// Tests of the logger. <see cref="XLogger.Shutdown"/> disables it for the whole process, so it is not called.
+/// </summary>
+public class XLoggerTests
+{
+    /// <summary>
+    /// Messages at or above the level reach the log file, the others don't
+    /// </summary>
+    [Fact]
+    public void LevelFiltersLogFile()
+    {
+        XLogger.Init(XLoggerLevel.Info);
+        var logger = new XLogger(nameof(XLoggerTests), true);
+        string kept = Guid.NewGuid().ToString(), dropped = Guid.NewGuid().ToString();
+
+        logger.Info(nameof(this.LevelFiltersLogFile), 1, "kept", kept);
+        logger.Debug(nameof(this.LevelFiltersLogFile), 2, "dropped", dropped);
+
+        Assert.Contains(kept, File.ReadAllText(XLogger.LogFilePath));
+        Assert.Contains(kept, XLogger.GetLogContent());
+        Assert.DoesNotContain(dropped, XLogger.GetLogContent());
+    }
+
+    /// <summary>
+    /// A logged exception is raised to the listeners
+    /// </summary>
+    [Fact]
+    public void ExceptionRaisesGotException()
+    {
+        var ex = new InvalidOperationException("boom");
+        bool raised = false;
+        EventHandler<ErrorEventArgs> handler = (_, e) => raised |= e.GetException() == ex;
+        XLogger.GotException += handler;
+        try
+        {
+            new XLogger(nameof(XLoggerTests)).Exception(nameof(this.ExceptionRaisesGotException), ex);
+        }
+        finally
+        {
+            XLogger.GotException -= handler;
+        }
+
+        Assert.True(raised);
+    }
+}
