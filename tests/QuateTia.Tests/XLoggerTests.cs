@@ -1,3 +1,6 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.Loader;
 using Xunit;
 
 namespace QuateTia.Tests;
@@ -45,5 +48,38 @@ public class XLoggerTests
         }
 
         Assert.True(raised);
+    }
+
+    /// <summary>
+    /// A process with no entry assembly can still log, before and without <see cref="XLogger.Init"/>
+    /// </summary>
+    [Fact]
+    public void LogsWithoutEntryAssembly()
+    {
+        /* this process's own logger is set up first, so that the other tests keep their entry assembly */
+        RuntimeHelpers.RunClassConstructor(typeof(XLogger).TypeHandle);
+        var entry = Assembly.GetEntryAssembly();
+        try
+        {
+            Assembly.SetEntryAssembly(null);
+            var type = new AssemblyLoadContext(nameof(this.LogsWithoutEntryAssembly))
+                .LoadFromAssemblyPath(typeof(XLogger).Assembly.Location).GetType(typeof(XLogger).FullName!)!;
+            var logger = Activator.CreateInstance(type, nameof(XLoggerTests), false);
+            type.GetMethod(nameof(XLogger.Info), [typeof(string), typeof(int), typeof(object[])])!
+                .Invoke(logger, [nameof(this.LogsWithoutEntryAssembly), 1, new object[] { "key", "value" }]);
+        }
+        finally
+        {
+            Assembly.SetEntryAssembly(entry);
+        }
+    }
+
+    /// <summary>
+    /// Dumping an object lists its properties and passes over its indexer
+    /// </summary>
+    [Fact]
+    public void ToStringSkipsIndexers()
+    {
+        Assert.Equal("{Capacity=4,Count=1}", XLoggerExtensions.ToString(new List<int> { 1 }));
     }
 }

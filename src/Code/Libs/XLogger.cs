@@ -48,8 +48,7 @@ namespace QuateTia
         static XLogger()
         {
             var assembly = Assembly.GetEntryAssembly();
-            if (assembly == null) return;
-            AppName = assembly.GetName().Name;
+            AppName = assembly?.GetName().Name;
 
             try { ProcessId = Environment.ProcessId; }
             catch { }
@@ -562,7 +561,7 @@ namespace QuateTia
             => source?.Aggregate(string.Empty, (a, b) => a += ((b != null) ? b.ToString() : null) + ",").TrimEnd(',');
         public static string ToString(object obj)
         {
-            var propertyNameValuePairsString = obj.GetType().GetProperties()
+            var propertyNameValuePairsString = obj.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0)
                 .Aggregate(string.Empty, (agg, propertyInfo) =>
                 {
                     var value = propertyInfo.GetValue(obj, BindingFlags.Instance, null, null, null);
