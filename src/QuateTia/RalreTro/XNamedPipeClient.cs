@@ -89,18 +89,18 @@ namespace QuateTia.RalreTro
             {
                 /* it seems that sometimes we got a Connect error */
                 /* so we try to connect three times */
-                try { await pipeClientStream.ConnectAsync(timeout / 3, CancellationToken.Token).ConfigureAwait(false); }
+                try { await pipeClientStream.ConnectAsync(timeout / 3, CancellationTokenSource.Token).ConfigureAwait(false); }
                 catch
                 {
                     try
                     {
                         Logger.Debug(nameof(ConnectAsync), 2);
-                        await pipeClientStream.ConnectAsync(timeout / 3, CancellationToken.Token).ConfigureAwait(false);
+                        await pipeClientStream.ConnectAsync(timeout / 3, CancellationTokenSource.Token).ConfigureAwait(false);
                     }
                     catch
                     {
                         Logger.Debug(nameof(ConnectAsync), 3);
-                        await pipeClientStream.ConnectAsync(timeout / 3, CancellationToken.Token).ConfigureAwait(false);
+                        await pipeClientStream.ConnectAsync(timeout / 3, CancellationTokenSource.Token).ConfigureAwait(false);
                     }
                 }
             }
@@ -130,7 +130,7 @@ namespace QuateTia.RalreTro
         {
             Logger.StartMethod(nameof(Dispose));
 
-            CancellationToken.Cancel();
+            CancellationTokenSource.Cancel();
 
             manualResetEvent.WaitOne();
 

@@ -116,7 +116,7 @@ public class XNamedPipeServer : XPipeBase
         try
         {
             Logger.Debug(nameof(WaitForConnectionAsync), 2, "begin", true);
-            await this.pipeServerStream.WaitForConnectionAsync(this.CancellationToken.Token).ConfigureAwait(false);
+            await this.pipeServerStream.WaitForConnectionAsync(this.CancellationTokenSource.Token).ConfigureAwait(false);
             Logger.Debug(nameof(WaitForConnectionAsync), 2, "end", true);
         }
         finally
@@ -152,7 +152,7 @@ public class XNamedPipeServer : XPipeBase
     protected override void Dispose(bool disposing)
     {
         Logger.StartMethod(nameof(Dispose));
-        this.CancellationToken.Cancel();
+        this.CancellationTokenSource.Cancel();
         this.manualResetEvent.WaitOne();
         this.pipeServerStream.Dispose();
         this.manualResetEvent.Dispose();
@@ -194,7 +194,7 @@ public class XNamedPipeServer : XPipeBase
             if (!this.pipeServerStream.IsConnected)
             {
                 Logger.Debug(nameof(ProcessIncomingRequestAsync), 1, "WaitForConnectionAsyncBegin", true);
-                await this.pipeServerStream.WaitForConnectionAsync(this.CancellationToken.Token).ConfigureAwait(false);
+                await this.pipeServerStream.WaitForConnectionAsync(this.CancellationTokenSource.Token).ConfigureAwait(false);
                 Logger.Debug(nameof(ProcessIncomingRequestAsync), 1, "WaitForConnectionAsyncEnd", true);
                 if (!this.PipeStream.IsConnected)
                 {
@@ -215,7 +215,7 @@ public class XNamedPipeServer : XPipeBase
                     return;
                 }
 
-                if (this.CancellationToken.IsCancellationRequested)
+                if (this.CancellationTokenSource.IsCancellationRequested)
                 {
                     return;
                 }
@@ -273,7 +273,7 @@ public class XNamedPipeServer : XPipeBase
         bool canContinue = true;
         try
         {
-            if (requestData!.Length == 0 || this.CancellationToken.IsCancellationRequested)
+            if (requestData!.Length == 0 || this.CancellationTokenSource.IsCancellationRequested)
             {
                 Logger.Debug(nameof(ProcessData), 1, "connectionlost", true);
 

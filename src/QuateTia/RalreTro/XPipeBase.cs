@@ -21,9 +21,9 @@ public abstract class XPipeBase : IDisposable
     protected abstract PipeStream PipeStream { get; }
 
     /// <summary>
-    /// Cancellation token
+    /// Cancellation token source
     /// </summary>
-    private readonly CancellationTokenSource cancellationToken = new();
+    private readonly CancellationTokenSource cancellationTokenSource = new();
 
     /// <summary>
     /// Initialize new instance
@@ -65,7 +65,7 @@ public abstract class XPipeBase : IDisposable
     /// <summary>
     /// Helps to abort buffer reading when exiting (f.e. inside Dispose)
     /// </summary>
-    protected CancellationTokenSource CancellationToken => this.cancellationToken;
+    protected CancellationTokenSource CancellationTokenSource => this.cancellationTokenSource;
     #endregion Properties
 
     #region Public methods
@@ -134,7 +134,7 @@ public abstract class XPipeBase : IDisposable
         do
         {
             Logger.Debug(nameof(this.ReadAsync), 1, "readBegin", true);
-            int read = await this.PipeStream.ReadAsync(buffer, 0, buffer.Length, this.cancellationToken.Token).ConfigureAwait(false);
+            int read = await this.PipeStream.ReadAsync(buffer, 0, buffer.Length, this.cancellationTokenSource.Token).ConfigureAwait(false);
             Logger.Debug(nameof(this.ReadAsync), 1, "readEnd", true, "len", read);
             ms.Write(buffer, 0, read);
 
@@ -183,7 +183,7 @@ public abstract class XPipeBase : IDisposable
         }
 
         Logger.Debug(nameof(this.WriteOneWayAsync), 1, "writeBegin", true, $"{nameof(data)}.Length", data?.Length);
-        await this.PipeStream.WriteAsync(data!, 0, data!.Length, this.cancellationToken.Token).ConfigureAwait(false);
+        await this.PipeStream.WriteAsync(data!, 0, data!.Length, this.cancellationTokenSource.Token).ConfigureAwait(false);
         Logger.Debug(nameof(this.WriteOneWayAsync), 1, "writeEnd", true);
 
         try
@@ -238,7 +238,7 @@ public abstract class XPipeBase : IDisposable
     /// <param name="disposing"><see langword="true"/> if the instance is manually disposed</param>
     protected virtual void Dispose(bool disposing)
     {
-        this.cancellationToken.Dispose();
+        this.cancellationTokenSource.Dispose();
     }
     #endregion Protected methods
 }
