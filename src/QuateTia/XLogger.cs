@@ -154,7 +154,7 @@ namespace QuateTia
                     res = File.ReadAllLines(logPath)
                         .Reverse()
                         .Take(limit)
-                        .Aggregate(string.Empty, (a, b) => b = Environment.NewLine + b + a)
+                        .Aggregate(string.Empty, (a, b) => Environment.NewLine + b + a)
                         .Trim('\n')
                         .Trim('\r')
                         .Trim('\n');
@@ -558,7 +558,7 @@ namespace QuateTia
     public static class XLoggerExtensions
     {
         public static string ToStringLogger(this object[] source)
-            => source?.Aggregate(string.Empty, (a, b) => a += ((b != null) ? b.ToString() : null) + ",").TrimEnd(',');
+            => source?.Aggregate(string.Empty, (a, b) => a + ((b != null) ? b.ToString() : null) + ",").TrimEnd(',');
         public static string ToString(object obj)
         {
             var propertyNameValuePairsString = obj.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0)
@@ -570,10 +570,9 @@ namespace QuateTia
                     var defaultValue = GetDefaultValueForProperty(propertyInfo);
                     if (value.Equals(defaultValue)) return agg;
 
-                    if (value is byte[])
+                    if (value is byte[] bytes)
                     {
-                        var value2 = value as byte[];
-                        return $"{agg}{propertyInfo.Name}={value2.Length},";
+                        return $"{agg}{propertyInfo.Name}={bytes.Length},";
                     }
 
                     var strValue = value.ToString();
@@ -588,7 +587,7 @@ namespace QuateTia
         {
             /* does it have a default value attribute? */
             var att = Attribute.GetCustomAttribute(property, typeof(DefaultValueAttribute)) as DefaultValueAttribute;
-            if (att != null) return (att as DefaultValueAttribute).Value;
+            if (att != null) return att.Value;
 
             /* return the default value if exists */
             var type = property.PropertyType;

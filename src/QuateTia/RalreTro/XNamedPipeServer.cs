@@ -221,9 +221,9 @@ public class XNamedPipeServer : XPipeBase
                 }
 
                 this.ao!.Post(
-                   (a) =>
+                   (_) =>
                    {
-                       a = this.ProcessData(requestData);
+                       _ = this.ProcessData(requestData);
                    },
                    null
                 );
@@ -288,7 +288,7 @@ public class XNamedPipeServer : XPipeBase
             step = "2";
             Logger.Debug(nameof(ProcessData), 2, "dataReceivedBegin", true);
             canContinue = this.dataReceived!(requestData, out byte[]? responseData);
-            Logger.Debug(nameof(ProcessData), 2, "dataReceivedEnd", true, $"{nameof(responseData)}.Length", responseData?.Length, $"{nameof(canContinue)}", canContinue);
+            Logger.Debug(nameof(ProcessData), 2, "dataReceivedEnd", true, $"{nameof(responseData)}.Length", responseData?.Length, nameof(canContinue), canContinue);
 
             if (responseData != null)
             {
