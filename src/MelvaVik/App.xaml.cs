@@ -95,7 +95,7 @@ public partial class App : Application
     /// <summary>
     /// Read the request from browser
     /// </summary>
-    /// <returns>Response data</returns>
+    /// <returns>Request data</returns>
     private static string Read()
     {
         Logger.StartMethod(nameof(Read));
@@ -106,7 +106,7 @@ public partial class App : Application
     /// <summary>
     /// Write response to the browser
     /// </summary>
-    /// <param name="json">Options: Response data</param>
+    /// <param name="json">Response data</param>
     private static void Write(string json)
     {
         Logger.StartMethod(nameof(Write), nameof(json), json);
